@@ -1,0 +1,41 @@
+using System.Net;
+using TalkExplorer.Services;
+using Xunit;
+
+namespace TalkExplorer.Tests;
+
+[Collection("server")]
+public class AuthServiceTests
+{
+    private readonly ApiServerFixture _server;
+    public AuthServiceTests(ApiServerFixture server) => _server = server;
+
+    [Fact]
+    public async Task SignInTakesSignedCookieTokenAndActivatesFirstOrganization()
+    {
+        await _server.SignInAsync();
+        var auth = AuthService.Shared;
+
+        Assert.True(auth.IsAuthenticated);
+        Assert.Equal("u_olena", auth.UserId);
+        Assert.Matches(@"^[A-Za-z0-9]{32}\.[A-Za-z0-9+/]+=*$", auth.Token);
+        Assert.Equal("org_kyiv", auth.OrganizationId);
+        var (status, session) = await _server.GetAsync("/auth/api/get-session");
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal("org_kyiv", session.GetProperty("session").GetProperty("activeOrganizationId").GetString());
+
+        Assert.True(await auth.ValidateSessionAsync());
+    }
+
+    [Fact]
+    public async Task SignInRejectsWrongAndMissingPassword()
+    {
+        var wrong = await Assert.ThrowsAsync<Exception>(() =>
+            AuthService.Shared.SignInAsync(ApiServerFixture.Email, "not-the-password", _server.BaseURL));
+        Assert.Equal("Invalid email or password", wrong.Message);
+
+        var empty = await Assert.ThrowsAsync<Exception>(() =>
+            AuthService.Shared.SignInAsync(ApiServerFixture.Email, "", _server.BaseURL));
+        Assert.Equal("auth.invalid_credentials".Localized(), empty.Message);
+    }
+}
