@@ -251,8 +251,8 @@ namespace TalkExplorer.Services
             {
                 var settings = SettingsStorage.Shared;
                 var now = DateTime.UtcNow;
-                // Ids rejected in this pass are kept out of the delete step below, so an item is
-                // marked rejected and deleted in separate passes, never in the same one.
+                // Ids marked missed in this pass are kept out of the delete step below, so an item is
+                // marked missed and deleted in separate passes, never in the same one.
                 _justMarkedIds.Clear();
 
                 if (settings.AutoMarkMissedEnabled)
@@ -264,13 +264,13 @@ namespace TalkExplorer.Services
                         (now - a.DueDateTime.Value) > threshold).ToList();
                     foreach (var a in toMark)
                     {
-                        a.Status = AgreementStatus.Rejected;
+                        a.Status = AgreementStatus.Missed;
                         _justMarkedIds.Add(a.Id);
                         // The server update is fire-and-forget; a failure is swallowed and the
-                        // local status stays Rejected regardless.
+                        // local status stays Missed regardless.
                         _ = Task.Run(async () =>
                         {
-                            try { await AgreementAPIService.Shared.SyncStatusAsync(a.Id, AgreementStatus.Rejected); }
+                            try { await AgreementAPIService.Shared.SyncStatusAsync(a.Id, AgreementStatus.Missed); }
                             catch (Exception) { }
                         });
                     }

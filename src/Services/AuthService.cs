@@ -610,7 +610,7 @@ public class AuthService : System.ComponentModel.INotifyPropertyChanged
         s == null ? "NULL" : s.Length > max ? s[..max] + "..." : s;
 
     // ── Logging ──────────────────────────────────────────────────
-    private static void Log(string msg) { }
+    private static void Log(string msg) => Console.WriteLine("[Auth] " + MaskSensitive(msg));
 
     /// <summary>
     /// Masks sensitive data in log strings: tokens, session cookies.

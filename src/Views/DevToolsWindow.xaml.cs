@@ -462,15 +462,20 @@ public partial class DevToolsWindow : Window
         RefreshLogView();
     }
 
+    DispatcherTimer? _actionResultTimer;
+
     void ShowActionResult(string text)
     {
         ActionResultPanel.Visibility = Visibility.Visible;
         ActionResult.Text = text;
-        // Each call starts its own 15 s timer. An earlier timer that is still running hides the
-        // panel when it fires, even if newer text is showing.
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-        timer.Tick += (_, _) => { ActionResultPanel.Visibility = Visibility.Collapsed; timer.Stop(); };
-        timer.Start();
+        // One timer, restarted by each call, so the panel hides 15 s after the newest text.
+        if (_actionResultTimer == null)
+        {
+            _actionResultTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+            _actionResultTimer.Tick += (_, _) => { ActionResultPanel.Visibility = Visibility.Collapsed; _actionResultTimer.Stop(); };
+        }
+        _actionResultTimer.Stop();
+        _actionResultTimer.Start();
     }
 
     // ==================== Quick Actions ====================

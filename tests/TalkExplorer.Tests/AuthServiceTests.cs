@@ -38,4 +38,22 @@ public class AuthServiceTests
             AuthService.Shared.SignInAsync(ApiServerFixture.Email, "", _server.BaseURL));
         Assert.Equal("auth.invalid_credentials".Localized(), empty.Message);
     }
+
+    [Fact]
+    public async Task SignInLogsToConsoleWithSecretsMasked()
+    {
+        var console = new StringWriter();
+        var original = Console.Out;
+        Console.SetOut(console);
+        try { await _server.SignInAsync(); }
+        finally { Console.SetOut(original); }
+        var log = console.ToString();
+
+        Assert.All(log.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries),
+            line => Assert.StartsWith("[Auth] ", line));
+        Assert.Contains("BODY: {\"token\":\"***\"", log);
+        Assert.Contains("better-auth.session_token=***", log);
+        Assert.DoesNotContain(ApiServerFixture.Password, log);
+        Assert.DoesNotContain(AuthService.Shared.Token, log);
+    }
 }
