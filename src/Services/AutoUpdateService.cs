@@ -24,7 +24,7 @@ public class AutoUpdateService : INotifyPropertyChanged
     private static readonly Lazy<AutoUpdateService> _instance = new(() => new AutoUpdateService());
     public static AutoUpdateService Shared => _instance.Value;
 
-    private const string AppcastURL = "https://downloads.talkexplorer.example/appcast_windows.xml";
+    private static string AppcastURL => SettingsStorage.Shared.AppcastURL;
     private const string CurrentVersion = "25.0.0";
 
     /// <summary>

@@ -72,6 +72,8 @@ public class SettingsStorage
         ApiEnvironment.Local => LocalApiURL,
         _ => "https://api.talkexplorer.example",
     };
+    /// <summary>The update feed AutoUpdateService reads.</summary>
+    public string AppcastURL { get => Get("https://downloads.talkexplorer.example/appcast_windows.xml"); set => Set(value); }
 
     // ── General ──
     public string AppLanguageCode { get => Get("uk"); set => Set(value); }

@@ -1,11 +1,12 @@
-// Stand-in for the TalkExplorer API server, following shared/api.md; the real server can't be had.
+// Stand-in for the TalkExplorer API server; the real server can't be had.
 // Its state lives in memory, loaded at start from data.json; screenshots come from screenshots/ and
-// from uploads. Every reply is computed from that state and the request. Sign-in is a plain stand-in.
+// from uploads, update files from updates/. Every reply is computed from that state and the request. Sign-in is a plain stand-in.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Xml.Linq;
 
 namespace ApiServerStub;
 
@@ -29,6 +30,7 @@ public static class ApiServer
         MapAgreements(app, state);
         MapBlacklist(app, state);
         MapScreenshots(app, state);
+        MapUpdates(app, state);
         app.MapGet("/api/health", () => Results.Ok(new { status = "ok" }));
         return app;
     }
@@ -248,6 +250,40 @@ public static class ApiServer
             return Message(404, $"Screenshot {id} not found");
         });
     }
+    // ── Update feed (AutoUpdateService) ──
+    private static void MapUpdates(WebApplication app, ServerState state)
+    {
+        var folder = Path.Combine(AppContext.BaseDirectory, "updates");
+
+        app.MapGet("/appcast_windows.xml", (HttpRequest request) =>
+        {
+            XNamespace sparkle = "http://www.andymatuschak.org/xml-namespaces/sparkle";
+            var items = state.Data.Updates.OrderByDescending(u => Version.Parse(u.Version)).Select(u =>
+            {
+                using var file = File.OpenRead(Path.Combine(folder, Path.GetFileName(u.File)));
+                return new XElement("item",
+                    new XElement(sparkle + "version", u.Version),
+                    new XElement("description", u.Notes),
+                    new XElement("enclosure",
+                        new XAttribute("url", $"{request.Scheme}://{request.Host}/updates/{Uri.EscapeDataString(u.File)}"),
+                        new XAttribute("sha256", Convert.ToHexStringLower(SHA256.HashData(file))),
+                        new XAttribute("length", file.Length),
+                        new XAttribute("type", "application/octet-stream")));
+            });
+            var feed = new XDocument(new XElement("rss",
+                new XAttribute("version", "2.0"), new XAttribute(XNamespace.Xmlns + "sparkle", sparkle.NamespaceName),
+                new XElement("channel", new XElement("title", "TalkExplorer"), items)));
+            return Results.Text(feed.ToString(), "application/xml", Encoding.UTF8);
+        });
+
+        app.MapGet("/updates/{file}", (string file) =>
+        {
+            var path = Path.Combine(folder, Path.GetFileName(file));
+            return state.Data.Updates.Any(u => u.File == file) && File.Exists(path)
+                ? Results.Bytes(File.ReadAllBytes(path), "application/octet-stream")
+                : Message(404, $"Update file {file} not found");
+        });
+    }
 }
 
 /// <summary>The stand-in's state: data.json's records, the sessions and the open sockets.</summary>
@@ -340,6 +376,7 @@ public class StubData
     public List<OrganizationRecord> Organizations { get; set; } = new();
     public List<AgreementRecord> Agreements { get; set; } = new();
     public List<BlacklistRecord> Blacklist { get; set; } = new();
+    public List<UpdateRecord> Updates { get; set; } = new();
 }
 
 public class UserRecord
@@ -375,3 +412,5 @@ public class BlacklistRecord
     public string CreatedBy { get; set; } = "";
     public string CreatedAt { get; set; } = "";
 }
+
+public record UpdateRecord(string Version, string File, string Notes);
