@@ -1,6 +1,7 @@
 // Stand-in for the TalkExplorer API server; the real server can't be had.
 // Its state lives in memory, loaded at start from data.json; screenshots come from screenshots/ and
-// from uploads, update files from updates/. Every reply is computed from that state and the request. Sign-in is a plain stand-in.
+// from uploads, update files from updates/. Every reply is computed from that state and the request.
+// Sign-in is a plain stand-in.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -250,6 +251,7 @@ public static class ApiServer
             return Message(404, $"Screenshot {id} not found");
         });
     }
+
     // ── Update feed (AutoUpdateService) ──
     private static void MapUpdates(WebApplication app, ServerState state)
     {
