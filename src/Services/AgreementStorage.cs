@@ -157,7 +157,7 @@ namespace TalkExplorer.Services
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                     request.Headers.Add("Origin", url);
 
-                    var response = await _httpClient.SendAsync(request);
+                    using var response = await _httpClient.SendAsync(request);
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         // A 401 hands off to the auth service on the UI thread and stops without
@@ -233,7 +233,8 @@ namespace TalkExplorer.Services
             _autoActionsTimer.AutoReset = false;
             _autoActionsTimer.Elapsed += (_, _) =>
             {
-                RunAutoActions();
+                // The pass reads and changes the list the UI thread owns, so it runs there.
+                Application.Current?.Dispatcher.Invoke(RunAutoActions);
                 // The first run comes 60 s after construction; AutoReset is false, so each later
                 // run is re-armed here at 300 s only after the previous one has finished, and runs
                 // never overlap each other.

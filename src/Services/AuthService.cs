@@ -456,8 +456,7 @@ public class AuthService : System.ComponentModel.INotifyPropertyChanged
 
     public void HandleUnauthorized(bool suppressPopup = false)
     {
-        if (_isHandlingUnauthorized) return;
-        _isHandlingUnauthorized = true;
+        if (Interlocked.Exchange(ref _isHandlingUnauthorized, true)) return;
 
         if (SuppressUnauthorizedPopup) suppressPopup = true;
 
@@ -513,6 +512,12 @@ public class AuthService : System.ComponentModel.INotifyPropertyChanged
                 Log($"get-session returned server error {_lastSessionStatusCode} — keeping cached session");
                 return true;
             }
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            // The server could not be reached (network down or timeout), so the cached session is kept.
+            Log("Validation failed, keeping cached session: " + ex.Message);
+            return true;
         }
         catch (Exception ex)
         {

@@ -51,9 +51,9 @@ public class AutoUpdateService : INotifyPropertyChanged
     public async Task CheckForUpdatesAsync(bool silent = false)
     {
         // Overlapping checks (timer, startup delay, manual) are dropped rather than queued; the
-        // flag is not atomic, so two threads can still both pass this test.
-        if (IsChecking) return;
-        IsChecking = true;
+        // flag is taken atomically, so only one thread passes this test.
+        if (Interlocked.Exchange(ref _isChecking, true)) return;
+        OnPropertyChanged(nameof(IsChecking));
 
         try
         {
@@ -187,6 +187,7 @@ public class AutoUpdateService : INotifyPropertyChanged
                 var actual = Convert.ToHexString(sha.ComputeHash(fs));
                 if (!string.Equals(actual, expectedSha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
+                    fs.Dispose();
                     try { File.Delete(tempPath); } catch { }
                     System.Console.WriteLine($"❌ AutoUpdate: SHA-256 mismatch (expected {expectedSha256}, got {actual})");
                     MessageBox.Show(LocalizationExtensions.Localized("update.verify_failed"), "TalkExplorer", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -202,7 +203,7 @@ public class AutoUpdateService : INotifyPropertyChanged
             Application.Current.Shutdown();
             return true;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (progress.Cancellation.IsCancellationRequested)
         {
             System.Console.WriteLine("ℹ️ AutoUpdate: download cancelled by user");
             return false;

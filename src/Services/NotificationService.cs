@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Media;
 using System.Windows;
 using TalkExplorer.Models;
@@ -23,7 +24,7 @@ public class NotificationService
             Content = "Тестове сповіщення: надіслати звіт до кінця дня",
             Source = AgreementSource.Other,
             Status = AgreementStatus.Pending,
-            DueDate = DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+            DueDate = DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
             CreatedDate = DateTime.UtcNow,
         };
 

@@ -60,16 +60,23 @@ public partial class DevToolsWindow : Window
         _refreshTimer.Start();
 
         // Subscribe to service changes
-        WebSocketService.Shared.PropertyChanged += (_, _) => Dispatcher.Invoke(RefreshWebSocket);
-        AgreementStorage.Shared.PropertyChanged += (_, _) => Dispatcher.Invoke(RefreshAgreements);
+        System.ComponentModel.PropertyChangedEventHandler onWebSocket = (_, _) => Dispatcher.Invoke(RefreshWebSocket);
+        System.ComponentModel.PropertyChangedEventHandler onAgreements = (_, _) => Dispatcher.Invoke(RefreshAgreements);
+        WebSocketService.Shared.PropertyChanged += onWebSocket;
+        AgreementStorage.Shared.PropertyChanged += onAgreements;
 
         // Cleared only after the toggles and stats are loaded, so later checkbox changes come from
         // the user and are saved.
         _isLoading = false;
         StartLogCapture();
-        // Removes the trace listener and disposes the timer on close, so neither keeps calling
-        // into a window that is gone.
-        Closed += (_, _) => { StopLogCapture(); _refreshTimer?.Stop(); _refreshTimer?.Dispose(); _refreshTimer = null; };
+        // Removes the trace listener and the service handlers and disposes the timer on close, so
+        // none of them keeps calling into a window that is gone.
+        Closed += (_, _) =>
+        {
+            StopLogCapture(); _refreshTimer?.Stop(); _refreshTimer?.Dispose(); _refreshTimer = null;
+            WebSocketService.Shared.PropertyChanged -= onWebSocket;
+            AgreementStorage.Shared.PropertyChanged -= onAgreements;
+        };
     }
 
     // ==================== Environment Switcher ====================
@@ -373,7 +380,8 @@ public partial class DevToolsWindow : Window
         sb.AppendLine($"OS: {Environment.OSVersion}");
         var proc = Process.GetCurrentProcess();
         sb.AppendLine($"Memory: {proc.WorkingSet64 / 1024.0 / 1024.0:F1} MB");
-        sb.AppendLine($"Uptime: {DateTime.Now - _startTime:hh\\:mm\\:ss}");
+        var uptime = DateTime.Now - _startTime;
+        sb.AppendLine($"Uptime: {(int)uptime.TotalHours:00}:{uptime:mm\\:ss}");
 
         try
         {
@@ -565,7 +573,7 @@ public partial class DevToolsWindow : Window
     {
         try
         {
-            var path = _settings.SavePath;
+            var path = _screenshotsPath;
             int count = 0;
             if (!string.IsNullOrEmpty(path) && System.IO.Directory.Exists(path))
             {
@@ -574,7 +582,7 @@ public partial class DevToolsWindow : Window
                 foreach (var f in System.IO.Directory.GetFiles(path, "*.png")) { System.IO.File.Delete(f); count++; }
                 foreach (var f in System.IO.Directory.GetFiles(path, "*.jpg")) { System.IO.File.Delete(f); count++; }
             }
-            // Runs even when SavePath is empty or missing, so the local cache is still cleaned up.
+            // Runs even when the folder is missing, so the local cache is still cleaned up.
             ScreenshotLocalCache.Shared.Cleanup();
             ShowActionResult($"Cleared {count} screenshot file(s) from:\n{path}");
         }

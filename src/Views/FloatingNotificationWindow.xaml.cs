@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -72,7 +73,7 @@ public partial class FloatingNotificationWindow : Window
             _dismissTimer.Stop();
         };
         MouseLeave += (_, _) => {
-            if (!_autoDismiss) return;
+            if (!_autoDismiss || _isClosing) return;
             // If the time had already run out while hovering, one more second is granted after the
             // pointer leaves instead of closing at once.
             _dismissAt = DateTime.UtcNow + (_remaining > TimeSpan.Zero ? _remaining : TimeSpan.FromSeconds(1));
@@ -202,11 +203,11 @@ public partial class FloatingNotificationWindow : Window
 
     private async void Snooze_Click(object sender, RoutedEventArgs e)
     {
-        // With no due date, the hour is counted from now. The result is written as a UTC ISO-8601
-        // string with milliseconds and a Z suffix.
-        var due = Agreement.DueDateTime ?? DateTime.UtcNow;
+        // With no due date, or one already past, the hour is counted from now. The result is written
+        // as a UTC ISO-8601 string with milliseconds and a Z suffix.
+        var due = Agreement.DueDateTime is { } d && d > DateTime.UtcNow ? d : DateTime.UtcNow;
         var newDue = due.AddHours(1).ToUniversalTime();
-        Agreement.DueDate = newDue.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        Agreement.DueDate = newDue.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         AgreementStorage.Shared.AddOrUpdate(Agreement);
         DismissAnimated();
         await AgreementAPIService.Shared.SyncAgreementAsync(Agreement);

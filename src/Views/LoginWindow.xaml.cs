@@ -17,7 +17,8 @@ public partial class LoginWindow : Window
 
         TxtPassword.KeyDown += (_, e) =>
         {
-            if (e.Key == Key.Enter)
+            // While a sign-in is running the button is disabled, and Enter starts no second one.
+            if (e.Key == Key.Enter && BtnLogin.IsEnabled)
             {
                 Login_Click(this, new RoutedEventArgs());
             }

@@ -228,6 +228,8 @@ namespace TalkExplorer.Views
             LoadingPanel.Visibility = Visibility.Collapsed;
             ErrorPanel.Visibility = Visibility.Collapsed;
             ImageScroller.Visibility = Visibility.Visible;
+            // The viewer was collapsed while loading; a layout pass gives it its size before fitting.
+            UpdateLayout();
             FitToWindow();
         }
 

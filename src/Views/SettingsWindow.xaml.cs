@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -32,9 +33,11 @@ namespace TalkExplorer.Views
             LoadSettings();
             UpdateDevToolsVisibility();
             UpdateAuthUI();
-            // Relabels the window whenever the language changes, including changes made from this
-            // window's own Language_Changed.
-            LocalizationService.Shared.LanguageChanged += (_, _) => UpdateLocalizedTexts();
+            // Relabels the window whenever the language changes while it is open, including changes
+            // made from this window's own Language_Changed.
+            EventHandler onLanguageChanged = (_, _) => UpdateLocalizedTexts();
+            LocalizationService.Shared.LanguageChanged += onLanguageChanged;
+            Closed += (_, _) => LocalizationService.Shared.LanguageChanged -= onLanguageChanged;
             _isLoading = false;
             // Runs after _isLoading is cleared, so the UpdateFloatingModeUI call inside it sees
             // the loaded checkbox state.
@@ -335,7 +338,7 @@ namespace TalkExplorer.Views
                 Content = "Передзвонити клієнту та підтвердити зустріч на завтра",
                 Source  = Models.AgreementSource.Telegram,
                 Status  = Models.AgreementStatus.Pending,
-                DueDate = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")
+                DueDate = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)
             };
             FloatingNotificationService.Shared.ShowPreview(demo, FloatingNotificationWindow.NotificationKind.NewAgreement);
         }

@@ -25,6 +25,12 @@ public class AuthServiceTests
         Assert.Equal("org_kyiv", session.GetProperty("session").GetProperty("activeOrganizationId").GetString());
 
         Assert.True(await auth.ValidateSessionAsync());
+
+        // A server that can't be reached keeps the saved session.
+        SettingsStorage.Shared.LocalApiURL = "http://127.0.0.1:1";
+        try { Assert.True(await auth.ValidateSessionAsync()); }
+        finally { SettingsStorage.Shared.LocalApiURL = _server.BaseURL; }
+        Assert.True(auth.IsAuthenticated);
     }
 
     [Fact]
