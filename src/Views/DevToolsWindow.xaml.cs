@@ -28,14 +28,14 @@ public partial class DevToolsWindow : Window
 
     private class DevToolsTraceListener : TraceListener
     {
-        private readonly DevToolsWindow _w;
-        public DevToolsTraceListener(DevToolsWindow w) { _w = w; }
+        private readonly DevToolsWindow _window;
+        public DevToolsTraceListener(DevToolsWindow window) { _window = window; }
         /// <summary>
         /// Write and WriteLine both append a whole entry, so text split across several Write calls
         /// shows up as separate entries; null messages are dropped.
         /// </summary>
-        public override void Write(string? m) { if (m != null) _w.AppendLog(m); }
-        public override void WriteLine(string? m) { if (m != null) _w.AppendLog(m); }
+        public override void Write(string? m) { if (m != null) _window.AppendLog(m); }
+        public override void WriteLine(string? m) { if (m != null) _window.AppendLog(m); }
     }
 
     // Paths

@@ -126,13 +126,13 @@ public partial class LoginWindow : Window
     /// </summary>
     private class MultiWriter : TextWriter
     {
-        private readonly TextWriter _a;
-        private readonly TextWriter _b;
-        public MultiWriter(TextWriter a, TextWriter b) { _a = a; _b = b; }
-        public override System.Text.Encoding Encoding => _a.Encoding;
-        public override void Write(char v) { _a.Write(v); _b.Write(v); }
-        public override void Write(string? v) { _a.Write(v); _b.Write(v); }
-        public override void WriteLine(string? v) { _a.WriteLine(v); _b.WriteLine(v); }
-        public override void Flush() { _a.Flush(); _b.Flush(); }
+        private readonly TextWriter _first;
+        private readonly TextWriter _second;
+        public MultiWriter(TextWriter first, TextWriter second) { _first = first; _second = second; }
+        public override System.Text.Encoding Encoding => _first.Encoding;
+        public override void Write(char v) { _first.Write(v); _second.Write(v); }
+        public override void Write(string? v) { _first.Write(v); _second.Write(v); }
+        public override void WriteLine(string? v) { _first.WriteLine(v); _second.WriteLine(v); }
+        public override void Flush() { _first.Flush(); _second.Flush(); }
     }
 }
