@@ -187,7 +187,6 @@ namespace TalkExplorer.Services
                     {
                         // Any other error status stops paging; pages read so far are still applied
                         // below.
-                        var _ = await response.Content.ReadAsStringAsync();
                         break;
                     }
                 }

@@ -243,7 +243,7 @@ public class AuthService : System.ComponentModel.INotifyPropertyChanged
         Email = jsonEmail ?? email;
         UserId = jsonUserId ?? "";
         Log($"Token: short={Trunc(jsonToken, 16)}, full={Trunc(Token, 16)}, from={(cookieToken != null ? "cookie" : "json-only")}");
-        Log($"Step 1 OK — token received");
+        Log("Step 1 OK — token received");
 
         // ── Get session → orgId ──
         var orgId = "";
@@ -326,9 +326,9 @@ public class AuthService : System.ComponentModel.INotifyPropertyChanged
         return statusCode switch
         {
             400 or 401 => L("auth.invalid_credentials"),
-            403 => $"Access denied (403)",
-            404 => $"Endpoint not found (404) — check server URL",
-            429 => $"Too many requests — try again later",
+            403 => "Access denied (403)",
+            404 => "Endpoint not found (404) — check server URL",
+            429 => "Too many requests — try again later",
             >= 500 => $"Server error ({statusCode})",
             _ => $"Error {statusCode}"
         };
@@ -575,7 +575,7 @@ public class AuthService : System.ComponentModel.INotifyPropertyChanged
                 if (!string.IsNullOrEmpty(UserId))
                     AgreementStorage.Shared.SetCurrentUser(UserId);
 
-                Log($"Restored session for {Email} (shortToken={((string.IsNullOrEmpty(_shortToken) ? "NO" : "YES"))})");
+                Log($"Restored session for {Email} (shortToken={(string.IsNullOrEmpty(_shortToken) ? "NO" : "YES")})");
             }
         }
         catch (Exception ex) { Log("Load error: " + ex.Message); ClearAuth(); }

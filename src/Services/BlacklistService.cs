@@ -113,7 +113,6 @@ public class BlacklistService : INotifyPropertyChanged
             }
             else
             {
-                var err = await response.Content.ReadAsStringAsync();
                 LastError = $"HTTP {(int)response.StatusCode}";
             }
         }

@@ -87,11 +87,10 @@ public partial class DevToolsWindow : Window
 
     void SwitchEnvironment(ApiEnvironment env)
     {
-        var settings = SettingsStorage.Shared;
         // Picking the current environment does nothing, so the session is not logged out without
         // need.
-        if (settings.ApiEnvironment == env) return; // already selected
-        settings.ApiEnvironment = env;
+        if (_settings.ApiEnvironment == env) return; // already selected
+        _settings.ApiEnvironment = env;
         // Clear the current session after switching the environment.
         AuthService.Shared.Logout();
     }

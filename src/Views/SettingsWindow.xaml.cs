@@ -687,8 +687,8 @@ namespace TalkExplorer.Views
             NavGeneral.Content = "settings.general".Localized();
             // When the localized text is two characters or shorter, the built-in Ukrainian label
             // is used instead.
-            NavMessengers.Content = $"settings.messengers".Localized().Length > 2 ? "settings.messengers".Localized() : "Месенджери";
-            NavServer.Content = $"settings.server".Localized().Length > 2 ? "settings.server".Localized() : "Сервер";
+            NavMessengers.Content = "settings.messengers".Localized().Length > 2 ? "settings.messengers".Localized() : "Месенджери";
+            NavServer.Content = "settings.server".Localized().Length > 2 ? "settings.server".Localized() : "Сервер";
             NavNotifications.Content = "notifications.notifications".Localized();
             NavBlacklist.Content = "blacklist.title".Localized();
             NavAutoActions.Content = "settings.autoactions".Localized();
@@ -698,7 +698,7 @@ namespace TalkExplorer.Views
             // Uses a higher threshold of five characters before falling back to the built-in
             // description.
             LblBlacklistDesc.Text = "blacklist.description".Localized().Length > 5 ? "blacklist.description".Localized() : "Фрази, які не повинні розпізнаватись як обіцянки.";
-            LblAddPhrase.Text = $"blacklist.add_phrase".Localized().Length > 2 ? "blacklist.add_phrase".Localized() : "Додати";
+            LblAddPhrase.Text = "blacklist.add_phrase".Localized().Length > 2 ? "blacklist.add_phrase".Localized() : "Додати";
             // Re-reads the floating-mode description in the new language.
             UpdateFloatingModeUI();
         }
